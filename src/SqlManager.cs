@@ -25,9 +25,10 @@ namespace Instalace
             cmd.Connection = conn;
 
             int rows = 0;
-            while (!fs_Script.EndOfStream)
+            // Text after the last GO runs as a final batch in the same way, as if a GO followed it.
+            while (!fs_Script.EndOfStream || dataFile != "")
             {
-                string stav = fs_Script.ReadLine();
+                string stav = fs_Script.EndOfStream ? "GO" : fs_Script.ReadLine();
                 // A line that is only GO (any case, surrounding spaces ignored) ends a batch; GO
                 // followed by a repeat count is sent to the server as plain text.
                 if (stav.Trim().ToUpper().Equals("GO"))
@@ -47,9 +48,9 @@ namespace Instalace
                     try
                     {
                         cmd.CommandTimeout = 1800;
-                        // ExecuteNonQuery returns -1 for statements that report no row count, so
-                        // the sum can decrease.
-                        rows += cmd.ExecuteNonQuery();
+                        // ExecuteNonQuery returns -1 for statements that report no row count; that
+                        // adds nothing to the sum.
+                        rows += Math.Max(0, cmd.ExecuteNonQuery());
                     }
                     catch (SqlException sqle)
                     {
@@ -67,15 +68,6 @@ namespace Instalace
                 {
                     dataFile = dataFile + stav + Environment.NewLine;
                 }
-            }
-
-            // Text after the last GO runs as a final batch without the USE prefix and outside the
-            // error collection, so its error is thrown at once and the file and connection are not
-            // closed.
-            if (dataFile != "")
-            {
-                cmd.CommandText = dataFile;
-                rows += cmd.ExecuteNonQuery();
             }
 
             fs_Script.Close();

@@ -1,0 +1,56 @@
+// Stand-in for the SQL Server 2019 Express package SQLEXPR_x64_ENU.exe and the setup.exe that it
+// extracts; it installs nothing of SQL Server. "/q /x:folder" extracts the setup (this same
+// program) into the folder. The setup takes the quiet install arguments, creates the named
+// instance with its sa password for the SQL Server stand-in (stubs/SqlServer), writes Summary.txt
+// where the installer reads it and exits with its code.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace SqlExpressStandIn
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string extract = Argument(args, "/x:");
+            if (extract != null)
+            {
+                Directory.CreateDirectory(extract);
+                File.Copy(Assembly.GetExecutingAssembly().Location, Path.Combine(extract, "setup.exe"), true);
+                return 0;
+            }
+
+            string instance = (Argument(args, "/INSTANCENAME=") ?? "MSSQLSERVER").ToUpperInvariant();
+            string instanceFolder = Path.Combine(Path.GetTempPath(), "sqlserver-standin", instance);
+            int exitCode = 0;
+            string result = "Passed";
+            if (!"SQL".Equals(Argument(args, "/SECURITYMODE="), StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(instanceFolder, "sa.pwd")))
+            {
+                exitCode = -2068052377;
+                result = "Failed: the instance exists already, or SQL logins (/SECURITYMODE=SQL) are not asked for.";
+            }
+            else
+            {
+                Directory.CreateDirectory(instanceFolder);
+                File.WriteAllText(Path.Combine(instanceFolder, "sa.pwd"), Argument(args, "/SAPWD=") ?? "");
+            }
+
+            // The installer reads the summary below Program Files, which under Mono is its own
+            // current directory: this process's parent's.
+            string stat = File.ReadAllText("/proc/self/stat");
+            string parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
+            string summary = Path.Combine($"/proc/{parent}/cwd", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft SQL Server/150/Setup Bootstrap/Log");
+            Directory.CreateDirectory(summary);
+            File.WriteAllText(Path.Combine(summary, "Summary.txt"),
+                $"Overall summary:\n  Final result:                  {result}\n  Exit code (Decimal):           {exitCode}\n  Requested action:              Install\n  Instance name:                 {instance}\n");
+            return exitCode;
+        }
+
+        private static string Argument(string[] args, string name)
+        {
+            return args.Where(a => a.StartsWith(name, StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(name.Length).Trim('"')).FirstOrDefault();
+        }
+    }
+}
