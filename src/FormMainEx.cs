@@ -40,7 +40,7 @@ namespace Instalace
             // 
             this.buttonKlient.Location = new System.Drawing.Point(12, 40);
             this.buttonKlient.Name = "buttonKlient";
-            this.buttonKlient.Size = new System.Drawing.Size(360, 30);
+            this.buttonKlient.Size = new System.Drawing.Size(420, 30);
             this.buttonKlient.TabIndex = 0;
             this.buttonKlient.Text = "Instalace klientské aplikace";
             this.buttonKlient.UseVisualStyleBackColor = true;
@@ -50,7 +50,7 @@ namespace Instalace
             // 
             this.buttonKompletni.Location = new System.Drawing.Point(12, 76);
             this.buttonKompletni.Name = "buttonKompletni";
-            this.buttonKompletni.Size = new System.Drawing.Size(360, 30);
+            this.buttonKompletni.Size = new System.Drawing.Size(420, 30);
             this.buttonKompletni.TabIndex = 1;
             this.buttonKompletni.Text = "Kompletní instalace (SQL Server 2019 Express a klientská aplikace)";
             this.buttonKompletni.UseVisualStyleBackColor = true;
@@ -60,7 +60,7 @@ namespace Instalace
             // 
             this.buttonSqlOnly.Location = new System.Drawing.Point(12, 112);
             this.buttonSqlOnly.Name = "buttonSqlOnly";
-            this.buttonSqlOnly.Size = new System.Drawing.Size(360, 30);
+            this.buttonSqlOnly.Size = new System.Drawing.Size(420, 30);
             this.buttonSqlOnly.TabIndex = 2;
             this.buttonSqlOnly.Text = "Instalace pouze SQL Serveru";
             this.buttonSqlOnly.UseVisualStyleBackColor = true;
@@ -74,7 +74,7 @@ namespace Instalace
             // 
             // FormMainEx
             // 
-            this.ClientSize = new System.Drawing.Size(384, 180);
+            this.ClientSize = new System.Drawing.Size(444, 180);
             this.Controls.Add(this.labelNadpis);
             this.Controls.Add(this.buttonKlient);
             this.Controls.Add(this.buttonKompletni);

@@ -38,6 +38,8 @@ namespace Instalace.Tests
 
         public static void RemoveInstance(string instance)
         {
+            // Connections to a removed instance are gone with it.
+            SqlConnection.ClearAllPools();
             if (Directory.Exists(Path.Combine(Data, instance)))
             {
                 Directory.Delete(Path.Combine(Data, instance), true);

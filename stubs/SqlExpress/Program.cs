@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace SqlExpressStandIn
 {
@@ -37,16 +38,24 @@ namespace SqlExpressStandIn
                 File.WriteAllText(Path.Combine(instanceFolder, "sa.pwd"), Argument(args, "/SAPWD=") ?? "");
             }
 
-            // The installer reads the summary below Program Files, which under Mono is its own
-            // current directory: this process's parent's.
+            // The installer reads the summary below Program Files, which under Mono is "": its
+            // own current directory, this process's parent's.
             string stat = File.ReadAllText("/proc/self/stat");
-            string parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
-            string summary = Path.Combine($"/proc/{parent}/cwd", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft SQL Server/150/Setup Bootstrap/Log");
-            Directory.CreateDirectory(summary);
-            File.WriteAllText(Path.Combine(summary, "Summary.txt"),
+            Directory.SetCurrentDirectory($"/proc/{stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]}/cwd");
+            string summary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft SQL Server\150\Setup Bootstrap\Log\Summary.txt");
+            string file = Path.GetFullPath(summary.Replace('\\', '/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file,
                 $"Overall summary:\n  Final result:                  {result}\n  Exit code (Decimal):           {exitCode}\n  Requested action:              Install\n  Instance name:                 {instance}\n");
+            // Mono's File.Exists takes that relative path with backslashes as one file name in the
+            // current directory, while File.OpenText maps it onto the folders: a link under that
+            // name serves the first.
+            symlink(file, summary);
             return exitCode;
         }
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string linkPath);
 
         private static string Argument(string[] args, string name)
         {
