@@ -50,7 +50,7 @@ namespace Instalace
             // 
             // textBoxInstance
             // 
-            this.textBoxInstance.Location = new System.Drawing.Point(120, 12);
+            this.textBoxInstance.Location = new System.Drawing.Point(135, 12);
             this.textBoxInstance.Name = "textBoxInstance";
             this.textBoxInstance.Size = new System.Drawing.Size(150, 20);
             this.textBoxInstance.TabIndex = 0;
@@ -65,7 +65,7 @@ namespace Instalace
             // 
             // textBoxLogin
             // 
-            this.textBoxLogin.Location = new System.Drawing.Point(120, 38);
+            this.textBoxLogin.Location = new System.Drawing.Point(135, 38);
             this.textBoxLogin.Name = "textBoxLogin";
             this.textBoxLogin.Size = new System.Drawing.Size(150, 20);
             this.textBoxLogin.TabIndex = 1;
@@ -80,7 +80,7 @@ namespace Instalace
             // 
             // textBoxHeslo
             // 
-            this.textBoxHeslo.Location = new System.Drawing.Point(120, 64);
+            this.textBoxHeslo.Location = new System.Drawing.Point(135, 64);
             this.textBoxHeslo.Name = "textBoxHeslo";
             this.textBoxHeslo.Size = new System.Drawing.Size(150, 20);
             this.textBoxHeslo.TabIndex = 2;
@@ -89,7 +89,7 @@ namespace Instalace
             // buttonOk
             // 
             this.buttonOk.DialogResult = DialogResult.OK;
-            this.buttonOk.Location = new System.Drawing.Point(114, 96);
+            this.buttonOk.Location = new System.Drawing.Point(129, 96);
             this.buttonOk.Name = "buttonOk";
             this.buttonOk.TabIndex = 3;
             this.buttonOk.Text = "OK";
@@ -97,7 +97,7 @@ namespace Instalace
             // buttonStorno
             // 
             this.buttonStorno.DialogResult = DialogResult.Cancel;
-            this.buttonStorno.Location = new System.Drawing.Point(195, 96);
+            this.buttonStorno.Location = new System.Drawing.Point(210, 96);
             this.buttonStorno.Name = "buttonStorno";
             this.buttonStorno.TabIndex = 4;
             this.buttonStorno.Text = "Storno";
@@ -106,7 +106,7 @@ namespace Instalace
             // 
             this.AcceptButton = this.buttonOk;
             this.CancelButton = this.buttonStorno;
-            this.ClientSize = new System.Drawing.Size(284, 131);
+            this.ClientSize = new System.Drawing.Size(299, 131);
             this.Controls.Add(this.labelInstance);
             this.Controls.Add(this.textBoxInstance);
             this.Controls.Add(this.labelLogin);

@@ -63,7 +63,7 @@ namespace Instalace
             // 
             // textBoxServer
             // 
-            this.textBoxServer.Location = new System.Drawing.Point(120, 12);
+            this.textBoxServer.Location = new System.Drawing.Point(135, 12);
             this.textBoxServer.Name = "textBoxServer";
             this.textBoxServer.Size = new System.Drawing.Size(150, 20);
             this.textBoxServer.TabIndex = 0;
@@ -77,7 +77,7 @@ namespace Instalace
             // 
             // textBoxLogin
             // 
-            this.textBoxLogin.Location = new System.Drawing.Point(120, 38);
+            this.textBoxLogin.Location = new System.Drawing.Point(135, 38);
             this.textBoxLogin.Name = "textBoxLogin";
             this.textBoxLogin.Size = new System.Drawing.Size(150, 20);
             this.textBoxLogin.TabIndex = 1;
@@ -91,7 +91,7 @@ namespace Instalace
             // 
             // textBoxHeslo
             // 
-            this.textBoxHeslo.Location = new System.Drawing.Point(120, 64);
+            this.textBoxHeslo.Location = new System.Drawing.Point(135, 64);
             this.textBoxHeslo.Name = "textBoxHeslo";
             this.textBoxHeslo.Size = new System.Drawing.Size(150, 20);
             this.textBoxHeslo.TabIndex = 2;
@@ -106,7 +106,7 @@ namespace Instalace
             // 
             // textBoxDatabaze
             // 
-            this.textBoxDatabaze.Location = new System.Drawing.Point(120, 90);
+            this.textBoxDatabaze.Location = new System.Drawing.Point(135, 90);
             this.textBoxDatabaze.Name = "textBoxDatabaze";
             this.textBoxDatabaze.Size = new System.Drawing.Size(150, 20);
             this.textBoxDatabaze.TabIndex = 3;
@@ -114,7 +114,7 @@ namespace Instalace
             // buttonOk
             // 
             this.buttonOk.DialogResult = DialogResult.OK;
-            this.buttonOk.Location = new System.Drawing.Point(195, 122);
+            this.buttonOk.Location = new System.Drawing.Point(210, 122);
             this.buttonOk.Name = "buttonOk";
             this.buttonOk.TabIndex = 4;
             this.buttonOk.Text = "OK";
@@ -122,7 +122,7 @@ namespace Instalace
             // FormPredvolbyAplikace
             // 
             this.AcceptButton = this.buttonOk;
-            this.ClientSize = new System.Drawing.Size(284, 157);
+            this.ClientSize = new System.Drawing.Size(299, 157);
             this.Controls.Add(this.labelServer);
             this.Controls.Add(this.textBoxServer);
             this.Controls.Add(this.labelLogin);

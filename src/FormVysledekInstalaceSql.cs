@@ -45,7 +45,7 @@ namespace Instalace
             this.textBoxVysledek.ReadOnly = true;
             this.textBoxVysledek.ScrollBars = ScrollBars.Vertical;
             this.textBoxVysledek.Size = new System.Drawing.Size(460, 200);
-            this.textBoxVysledek.TabIndex = 0;
+            this.textBoxVysledek.TabStop = false;
             // 
             // labelDotaz
             // 

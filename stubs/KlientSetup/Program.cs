@@ -1,7 +1,7 @@
 // Stand-in for the client application's setup (Klient_x64\setup.exe and Klient_x86\setup.exe of
 // the installation media): it installs a placeholder PartnerLink.Win.exe, not the application,
 // with its PartnerLink.Win.exe.config, and registers it where the installer looks for it. The
-// architecture is that of the media folder it runs from.
+// architecture is that of the media folder it runs in.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,7 +14,8 @@ namespace KlientSetupStandIn
     {
         public static void Main(string[] args)
         {
-            string arch = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\').EndsWith("x86") ? "x86" : "x64";
+            // The installer starts the setup in its own folder, Klient_x64 or Klient_x86.
+            string arch = Directory.GetCurrentDirectory().EndsWith("x86") ? "x86" : "x64";
             string installDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PartnerLink 2.0", arch);
             Directory.CreateDirectory(installDirectory);
             string exe = Path.Combine(installDirectory, "PartnerLink.Win.exe");
@@ -26,7 +27,7 @@ namespace KlientSetupStandIn
                 ? $@"Data Source=.\{values["instanceDbPartnerLink"]}; User ID={values["loginDbPartnerLink"]}; Password={values["passwordDbPartnerLink"]}; Initial Catalog=PartnerLink;"
                 : @"Data Source=.\SQLEXPRESS; Integrated Security=True; Initial Catalog=PartnerLink;";
             new XDocument(new XElement("configuration", new XElement("connectionStrings", new XElement("add",
-                new XAttribute("name", "PartnerLinkEntities"), new XAttribute("connectionString", connectionString), new XAttribute("providerName", "System.Data.SqlClient")))))
+                new XAttribute("name", "PartnerLinkEntities"), new XAttribute("connectionString", connectionString), new XAttribute("providerName", "System.Data.EntityClient")))))
                 .Save(exe + ".config");
 
             string key = (arch == "x86" && Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\" : @"Software\") + @"ZallaDor\PartnerLink 2.0";

@@ -48,6 +48,7 @@ namespace SqlServerStandIn
                     {
                         if (!Login(data))
                         {
+                            Send();
                             break;
                         }
                     }
