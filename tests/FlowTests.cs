@@ -142,6 +142,19 @@ namespace Instalace.Tests
         }
 
         [Fact]
+        public void KlientskaInstalace_LeavesAnExistingDatabaseUntouched()
+        {
+            StandIns.InstallInstance("SQLEXPRESS", Heslo);
+            SqlManager.CallScriptAll($@"Data Source=.\SQLEXPRESS; User ID=sa; Password={Heslo};", "CREATE DATABASE [PartnerLink]\nUSE [PartnerLink]\nCREATE TABLE Partner (Id INT)\nINSERT INTO Partner VALUES (7)");
+
+            Run("buttonKlient",
+                ("FormAppArchitectureSelection", Answer("buttonOk")),
+                ("FormPredvolbyAplikace", Answer("buttonOk", "textBoxServer", @".\SQLEXPRESS", "textBoxLogin", "sa", "textBoxHeslo", Heslo)));
+
+            Assert.Equal(1, Partners("SQLEXPRESS"));
+        }
+
+        [Fact]
         public void KompletniInstalace_InstallsSqlServer_ThenTheClientAndTheDatabase()
         {
             string vysledek = null;

@@ -23,7 +23,7 @@ namespace Instalace.Tests
 
         private static string Script(string text)
         {
-            string file = Path.GetTempFileName();
+            string file = Path.Combine(Path.GetTempPath(), "instalace-test.sql");
             File.WriteAllText(file, text);
             return file;
         }

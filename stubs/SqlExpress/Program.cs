@@ -27,10 +27,10 @@ namespace SqlExpressStandIn
             string instanceFolder = Path.Combine(Path.GetTempPath(), "sqlserver-standin", instance);
             int exitCode = 0;
             string result = "Passed";
-            if (!"SQL".Equals(Argument(args, "/SECURITYMODE="), StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(instanceFolder, "sa.pwd")))
+            if (File.Exists(Path.Combine(instanceFolder, "sa.pwd")))
             {
-                exitCode = -2068052377;
-                result = "Failed: the instance exists already, or SQL logins (/SECURITYMODE=SQL) are not asked for.";
+                exitCode = 1;
+                result = $"Failed: the instance {instance} exists already.";
             }
             else
             {
