@@ -266,10 +266,12 @@ namespace Instalace
                 processInfo.UseShellExecute = true;
                 processInfo.WorkingDirectory = pracovniCesta;
                 processInfo.Arguments = parametry;
-                Process nxtProcess = Process.Start(processInfo);
-                if (waitForExit)
+                using (Process nxtProcess = Process.Start(processInfo))
                 {
-                    nxtProcess.WaitForExit();
+                    if (waitForExit)
+                    {
+                        nxtProcess.WaitForExit();
+                    }
                 }
             }
             catch (Exception exc)
@@ -493,7 +495,8 @@ namespace Instalace
         /// <summary>
         /// Presets the connection dialog, optionally writes the connection into the application
         /// config, then creates the database from the schema script. It seeds the database only if
-        /// it did not exist; an existing database is left untouched.
+        /// it did not exist; an existing database is left untouched. Cancelling the dialog ends
+        /// here, with nothing written or created.
         /// </summary>
         private void CheckDatabase(bool writeToConfig)
         {
@@ -511,7 +514,11 @@ namespace Instalace
                 var nastaveni = this.GetNastaveníSQLFromConfigFile(installDirectory);
                 frmPredvolby.PreSetNastaveni(nastaveni.DbSource, nastaveni.DbUserId, nastaveni.DbPassword, nastaveni.DbName);
             }
-            frmPredvolby.ShowDialog();
+            DialogResult res = frmPredvolby.ShowDialog();
+            if (!res.Equals(DialogResult.OK))
+            {
+                return;
+            }
             FormPrubeh frmPrubeh = new FormPrubeh();
 
             frmPredvolby.GetNastaveni();
@@ -613,6 +620,13 @@ namespace Instalace
                     isOk = false;
                 }
             }
+
+            // The error branches have closed the progress form already.
+            if (isOk)
+            {
+                frmPrubeh.Close();
+                frmPrubeh.Dispose();
+            }
         }
 
         /// <summary>
@@ -705,8 +719,10 @@ namespace Instalace
 
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZallaDor\PartnerLink 2.0\");
-                installDirectory = (string)key.GetValue("InstallDirectory");
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZallaDor\PartnerLink 2.0\"))
+                {
+                    installDirectory = (string)key.GetValue("InstallDirectory");
+                }
             }
             catch (Exception)
             {
@@ -832,14 +848,16 @@ namespace Instalace
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZallaDor\PartnerLink 2.0\");
-                if (key != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZallaDor\PartnerLink 2.0\"))
                 {
-                    InstallInfo.ApplicationPath = this.GetRegValue(key, "ApplicationPath");
-                    InstallInfo.InstallDirectory = this.GetRegValue(key, "InstallDirectory");
-                    InstallInfo.CurrentVersion = this.GetRegValue(key, "CurrentVersion");
-                    InstallInfo.Architecture = this.GetRegValue(key, "Architecture");
-                    InstallInfo.ApplicationExists = File.Exists(InstallInfo.ApplicationPath);
+                    if (key != null)
+                    {
+                        InstallInfo.ApplicationPath = this.GetRegValue(key, "ApplicationPath");
+                        InstallInfo.InstallDirectory = this.GetRegValue(key, "InstallDirectory");
+                        InstallInfo.CurrentVersion = this.GetRegValue(key, "CurrentVersion");
+                        InstallInfo.Architecture = this.GetRegValue(key, "Architecture");
+                        InstallInfo.ApplicationExists = File.Exists(InstallInfo.ApplicationPath);
+                    }
                 }
             }
             catch (Exception)
@@ -851,15 +869,17 @@ namespace Instalace
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\ZallaDor\PartnerLink 2.0\");
-                if (key != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\ZallaDor\PartnerLink 2.0\"))
                 {
+                    if (key != null)
+                    {
 
-                    InstallInfo.ApplicationPath = this.GetRegValue(key, "ApplicationPath");
-                    InstallInfo.InstallDirectory = this.GetRegValue(key, "InstallDirectory");
-                    InstallInfo.CurrentVersion = this.GetRegValue(key, "CurrentVersion");
-                    InstallInfo.Architecture = this.GetRegValue(key, "Architecture");
-                    InstallInfo.ApplicationExists = File.Exists(InstallInfo.ApplicationPath);
+                        InstallInfo.ApplicationPath = this.GetRegValue(key, "ApplicationPath");
+                        InstallInfo.InstallDirectory = this.GetRegValue(key, "InstallDirectory");
+                        InstallInfo.CurrentVersion = this.GetRegValue(key, "CurrentVersion");
+                        InstallInfo.Architecture = this.GetRegValue(key, "Architecture");
+                        InstallInfo.ApplicationExists = File.Exists(InstallInfo.ApplicationPath);
+                    }
                 }
             }
             catch (Exception)

@@ -19,60 +19,64 @@ namespace Instalace
             int exceptions_count = 0;
 
             SqlConnection conn = new SqlConnection(connectionString);
-            conn.Open();
-
-            SqlCommand cmd = new SqlCommand();
-            cmd.Connection = conn;
-
             int rows = 0;
-            // Text after the last GO runs as a final batch in the same way, as if a GO followed it.
-            while (!fs_Script.EndOfStream || dataFile != "")
+            try
             {
-                string stav = fs_Script.EndOfStream ? "GO" : fs_Script.ReadLine();
-                // A line that is only GO (any case, surrounding spaces ignored) ends a batch; GO
-                // followed by a repeat count is sent to the server as plain text.
-                if (stav.Trim().ToUpper().Equals("GO"))
+                conn.Open();
+
+                SqlCommand cmd = new SqlCommand();
+                cmd.Connection = conn;
+
+                // Text after the last GO runs as a final batch in the same way, as if a GO followed it.
+                while (!fs_Script.EndOfStream || dataFile != "")
                 {
-                    // Each batch is preceded by its own USE, so a USE inside the script lasts only
-                    // for that batch.
-                    if (includeUseDatabase)
+                    string stav = fs_Script.EndOfStream ? "GO" : fs_Script.ReadLine();
+                    // A line that is only GO (any case, surrounding spaces ignored) ends a batch; GO
+                    // followed by a repeat count is sent to the server as plain text.
+                    if (stav.Trim().ToUpper().Equals("GO"))
                     {
-                        string use = "USE [" + EscapeIdentifier(database) + "]" + Environment.NewLine;
+                        // Each batch is preceded by its own USE, so a USE inside the script lasts only
+                        // for that batch.
+                        if (includeUseDatabase)
+                        {
+                            string use = "USE [" + EscapeIdentifier(database) + "]" + Environment.NewLine;
 
-                        cmd.CommandText = use;
-                        cmd.CommandTimeout = 1800;
-                        cmd.ExecuteNonQuery();
+                            cmd.CommandText = use;
+                            cmd.CommandTimeout = 1800;
+                            cmd.ExecuteNonQuery();
+                        }
+
+                        cmd.CommandText = dataFile;
+                        try
+                        {
+                            cmd.CommandTimeout = 1800;
+                            // ExecuteNonQuery returns -1 for statements that report no row count; that
+                            // adds nothing to the sum.
+                            rows += Math.Max(0, cmd.ExecuteNonQuery());
+                        }
+                        catch (SqlException sqle)
+                        {
+                            exceptions_count++;
+                            sb_exceptions.AppendLine(sqle.Message);
+                            sb_exceptions.AppendLine(dataFile);
+                            sb_exceptions.AppendLine("*****************");
+                        }
+                        dataFile = "";
+
+                        // Keeps the Windows Forms UI responsive between long batches on the UI thread.
+                        Application.DoEvents();
                     }
-
-                    cmd.CommandText = dataFile;
-                    try
+                    else
                     {
-                        cmd.CommandTimeout = 1800;
-                        // ExecuteNonQuery returns -1 for statements that report no row count; that
-                        // adds nothing to the sum.
-                        rows += Math.Max(0, cmd.ExecuteNonQuery());
+                        dataFile = dataFile + stav + Environment.NewLine;
                     }
-                    catch (SqlException sqle)
-                    {
-                        exceptions_count++;
-                        sb_exceptions.AppendLine(sqle.Message);
-                        sb_exceptions.AppendLine(dataFile);
-                        sb_exceptions.AppendLine("*****************");
-                    }
-                    dataFile = "";
-
-                    // Keeps the Windows Forms UI responsive between long batches on the UI thread.
-                    Application.DoEvents();
-                }
-                else
-                {
-                    dataFile = dataFile + stav + Environment.NewLine;
                 }
             }
-
-            fs_Script.Close();
-
-            conn.Close();
+            finally
+            {
+                fs_Script.Close();
+                conn.Close();
+            }
 
             if (exceptions_count > 0)
             {
@@ -98,16 +102,21 @@ namespace Instalace
             conn.Open();
 
             int rows = 0;
-            if (dataFile != "")
+            try
             {
-                SqlCommand cmd = new SqlCommand(dataFile, conn)
+                if (dataFile != "")
                 {
-                    CommandTimeout = 1800
-                };
-                rows = cmd.ExecuteNonQuery();
+                    SqlCommand cmd = new SqlCommand(dataFile, conn)
+                    {
+                        CommandTimeout = 1800
+                    };
+                    rows = cmd.ExecuteNonQuery();
+                }
             }
-
-            conn.Close();
+            finally
+            {
+                conn.Close();
+            }
 
             return rows;
         }
@@ -118,16 +127,21 @@ namespace Instalace
             conn.Open();
 
             int rows = 0;
-            if (script != "")
+            try
             {
-                SqlCommand cmd = new SqlCommand(script, conn)
+                if (script != "")
                 {
-                    CommandTimeout = 1800
-                };
-                rows = cmd.ExecuteNonQuery();
+                    SqlCommand cmd = new SqlCommand(script, conn)
+                    {
+                        CommandTimeout = 1800
+                    };
+                    rows = cmd.ExecuteNonQuery();
+                }
             }
-
-            conn.Close();
+            finally
+            {
+                conn.Close();
+            }
 
             return rows;
         }
@@ -178,10 +192,11 @@ namespace Instalace
             // Never assigned, so every command runs outside a transaction and a failure midway
             // leaves earlier steps done.
             SqlTransaction transaction = null;
+            SqlConnection connection = null;
             try
             {
                 //Připojíme se k SQL serveru.
-                var connection = CreateSqlConnection(connectionString);
+                connection = CreateSqlConnection(connectionString);
 
                 StringBuilder sql = new StringBuilder();
                 // The .bak name is built from the source database name, so two copies of the same
@@ -281,12 +296,12 @@ namespace Instalace
                 sql.AppendLine(@"ALTER DATABASE [" + EscapeIdentifier(databaseDestination) + @"] MODIFY FILE (NAME=N'" + EscapeLiteral(logName.Trim()) + @"', NEWNAME=N'" + EscapeLiteral(databaseDestination) + @"_log')");
 
                 DoCommand(connection, transaction, sql.ToString());
-
-                CloseConnection(connection);
             }
             finally
             {
-                // The backup file is deleted even when a step throws.
+                // The connection is closed and the backup file deleted even when a step throws.
+                if (connection != null)
+                    CloseConnection(connection);
                 if (bakCesta != String.Empty && File.Exists(bakCesta))
                     File.Delete(bakCesta);
             }

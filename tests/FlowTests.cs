@@ -155,6 +155,19 @@ namespace Instalace.Tests
         }
 
         [Fact]
+        public void KlientskaInstalace_ConnectionWindowClosed_WritesNoConfigAndCreatesNoDatabase()
+        {
+            StandIns.InstallInstance("SQLEXPRESS", Heslo);
+
+            Run("buttonKlient",
+                ("FormAppArchitectureSelection", Answer("buttonOk")),
+                ("FormPredvolbyAplikace", form => form.Close()));
+
+            Assert.DoesNotContain("metadata=", Config());
+            Assert.False(SqlManager.DatabaseExists($@"Data Source=.\SQLEXPRESS; User ID=sa; Password={Heslo};", "PartnerLink"));
+        }
+
+        [Fact]
         public void KompletniInstalace_InstallsSqlServer_ThenTheClientAndTheDatabase()
         {
             string vysledek = null;
