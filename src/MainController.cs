@@ -511,7 +511,7 @@ namespace Instalace
             }
             else
             {
-                var nastaveni = this.GetNastaveníSQLFromConfigFile(installDirectory);
+                var nastaveni = this.GetNastaveniSQLFromConfigFile(installDirectory);
                 frmPredvolby.PreSetNastaveni(nastaveni.DbSource, nastaveni.DbUserId, nastaveni.DbPassword, nastaveni.DbName);
             }
             DialogResult res = frmPredvolby.ShowDialog();
@@ -634,7 +634,7 @@ namespace Instalace
         /// Properties not found keep the Nastaveni defaults. Without a config file, fixed local
         /// SQLEXPRESS values are used.
         /// </summary>
-        private Nastaveni GetNastaveníSQLFromConfigFile(string installDirectory)
+        private Nastaveni GetNastaveniSQLFromConfigFile(string installDirectory)
         {
             Nastaveni nastaveni = new Nastaveni();
             string appConfigFile = Path.Combine(installDirectory, "PartnerLink.Win.exe.config");
@@ -823,7 +823,7 @@ namespace Instalace
         /// </summary>
         private void CheckInstalledApp()
         {
-            ClerarInstalledAppInfo();
+            ClearInstalledAppInfo();
             this.CheckInstalledAppx64();
             if (InstallInfo.ApplicationExists == false)
             {
@@ -835,7 +835,7 @@ namespace Instalace
         /// Needed because InstallInfo is static and scanned again after setup. Without the reset,
         /// values from an earlier scan would remain when no key is found.
         /// </summary>
-        private static void ClerarInstalledAppInfo()
+        private static void ClearInstalledAppInfo()
         {
             InstallInfo.ApplicationPath = string.Empty;
             InstallInfo.InstallDirectory = string.Empty;
