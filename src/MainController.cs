@@ -266,11 +266,11 @@ namespace Instalace
                 processInfo.UseShellExecute = true;
                 processInfo.WorkingDirectory = pracovniCesta;
                 processInfo.Arguments = parametry;
-                using (Process nxtProcess = Process.Start(processInfo))
+                using (Process process = Process.Start(processInfo))
                 {
                     if (waitForExit)
                     {
-                        nxtProcess.WaitForExit();
+                        process.WaitForExit();
                     }
                 }
             }
@@ -359,13 +359,13 @@ namespace Instalace
                 processInfo.Arguments = parametry;
 
                 // Start the process
-                Process nxtProcess = Process.Start(processInfo);
+                Process process = Process.Start(processInfo);
 
-                nxtProcess.WaitForExit();
+                process.WaitForExit();
                 // Read before Close, which releases the process so that ExitCode can no longer be
                 // read.
-                exitCode = nxtProcess.ExitCode;
-                nxtProcess.Close();
+                exitCode = process.ExitCode;
+                process.Close();
 
                 // Without a summary file, vystup keeps its earlier text.
                 if (File.Exists(cestaSummaryTxt))

@@ -30,10 +30,10 @@ namespace Instalace
                 // Text after the last GO runs as a final batch in the same way, as if a GO followed it.
                 while (!fs_Script.EndOfStream || dataFile != "")
                 {
-                    string stav = fs_Script.EndOfStream ? "GO" : fs_Script.ReadLine();
+                    string radek = fs_Script.EndOfStream ? "GO" : fs_Script.ReadLine();
                     // A line that is only GO (any case, surrounding spaces ignored) ends a batch; GO
                     // followed by a repeat count is sent to the server as plain text.
-                    if (stav.Trim().ToUpper().Equals("GO"))
+                    if (radek.Trim().ToUpper().Equals("GO"))
                     {
                         // Each batch is preceded by its own USE, so a USE inside the script lasts only
                         // for that batch.
@@ -68,7 +68,7 @@ namespace Instalace
                     }
                     else
                     {
-                        dataFile = dataFile + stav + Environment.NewLine;
+                        dataFile = dataFile + radek + Environment.NewLine;
                     }
                 }
             }
