@@ -93,9 +93,8 @@ namespace Instalace
         public static int CallFileScriptAll(string connectionString, string fileScript)
         {
             FileInfo fi = new FileInfo(fileScript);
-            string dataFile = "";
             StreamReader fs_Script = fi.OpenText();
-            dataFile = fs_Script.ReadToEnd();
+            string dataFile = fs_Script.ReadToEnd();
             fs_Script.Close();
 
             SqlConnection conn = new SqlConnection(connectionString);
@@ -325,11 +324,11 @@ namespace Instalace
             SqlCommand cmd;
             if (trans != null)
             {
-                cmd = new System.Data.SqlClient.SqlCommand(commandText, connection, trans);
+                cmd = new SqlCommand(commandText, connection, trans);
             }
             else
             {
-                cmd = new System.Data.SqlClient.SqlCommand(commandText, connection);
+                cmd = new SqlCommand(commandText, connection);
             }
 
             cmd.CommandTimeout = 3600;
@@ -344,11 +343,11 @@ namespace Instalace
             SqlCommand cmd;
             if (trans != null)
             {
-                cmd = new System.Data.SqlClient.SqlCommand(commandText, connection, trans);
+                cmd = new SqlCommand(commandText, connection, trans);
             }
             else
             {
-                cmd = new System.Data.SqlClient.SqlCommand(commandText, connection);
+                cmd = new SqlCommand(commandText, connection);
             }
             cmd.CommandTimeout = 3600;
             return cmd.ExecuteScalar();
@@ -356,7 +355,7 @@ namespace Instalace
 
         private static void CheckOpened(SqlConnection connection)
         {
-            if (connection.State != System.Data.ConnectionState.Open)
+            if (connection.State != ConnectionState.Open)
             {
                 connection.Open();
             }
@@ -364,7 +363,7 @@ namespace Instalace
 
         private static void CloseConnection(SqlConnection connection)
         {
-            if (connection.State != System.Data.ConnectionState.Closed)
+            if (connection.State != ConnectionState.Closed)
             {
                 connection.Close();
             }
