@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -104,7 +103,7 @@ namespace Instalace
             // C:\Media\Klient_x64\setup.exe.
             string cestaExe = Path.Combine(Directory.GetCurrentDirectory(), $@"..\Klient_{arch}\setup.exe");
             string pracovniCesta = Path.GetDirectoryName(cestaExe);
-            bool run = SpustAplikaci(cestaExe, pracovniCesta, arguments, true);
+            SpustAplikaci(cestaExe, pracovniCesta, arguments, true);
 
             // Success is judged by the registry entry and the registered executable, not by the
             // start result. A cancelled setup leaves ApplicationExists false and skips the
@@ -128,7 +127,7 @@ namespace Instalace
         private string GetAppArchitecture()
         {
             bool is64 = Wow.Is64BitOperatingSystem;
-            string arch = $@"{Program.X64}"; // default hodnota
+            string arch = Program.X64; // default hodnota
 
             if (is64)
             {
@@ -143,7 +142,7 @@ namespace Instalace
             }
             else
             {
-                arch = $@"{Program.X86}";
+                arch = Program.X86;
             }
             return arch;
         }
@@ -204,12 +203,12 @@ namespace Instalace
                 throw new ArgumentOutOfRangeException(nameof(sqlEdice));
             }
 
-            cestaExeSQL = $@"..\" + cestaExeSQL;
+            cestaExeSQL = @"..\" + cestaExeSQL;
             cestaExeSQL = Path.Combine(Directory.GetCurrentDirectory(), cestaExeSQL);
             pracovniCestaSQL = Path.GetDirectoryName(cestaExeSQL);
 
             string pathDoTempu;
-            Console.WriteLine($"bude se rozbalovat");
+            Console.WriteLine("bude se rozbalovat");
             // The form is painted once before the blocking extraction. The UI thread does not
             // repaint it while the extractor runs.
             FormPrubeh frmPrubehRozbalovani = new FormPrubeh();
@@ -222,7 +221,7 @@ namespace Instalace
             frmPrubehRozbalovani.Dispose();
 
             // An empty path means extraction failed and a message was already shown.
-            if (!(pathDoTempu == ""))
+            if (pathDoTempu != "")
             {
                 string cestaSetupExe = Path.Combine(pathDoTempu, @"setup.exe");
                 Console.WriteLine($"spustime {cestaSetupExe}v {pathDoTempu}");
@@ -302,7 +301,7 @@ namespace Instalace
                 return "";
             }
 
-            string parametryRozbalit = $@" /q /x:""" + pathDoTempu + @"""";
+            string parametryRozbalit = @" /q /x:""" + pathDoTempu + @"""";
             if (!SpustAplikaci(cestaExe, pracovniCesta, parametryRozbalit, true))
             {
                 MessageBox.Show(@"Nepodařilo se rozbalit instalační balíček SQL!");
@@ -335,8 +334,7 @@ namespace Instalace
         {
             try
             {
-                string cestaSummaryTxt = "";
-                cestaSummaryTxt = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft SQL Server\150\Setup Bootstrap\Log\Summary.txt"); ;
+                string cestaSummaryTxt = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft SQL Server\150\Setup Bootstrap\Log\Summary.txt");
                 if (File.Exists(cestaSummaryTxt))
                 {
                     try
@@ -409,10 +407,6 @@ namespace Instalace
 
             formProOvladani.Visible = false;
 
-
-            DialogResult chceSePokracovat = DialogResult.Yes;
-            formProOvladani.Visible = false;
-
             // Cancel, or failure to start SQL setup, re-shows the main form and stops before the
             // client is installed.
             if (this.VybratInstalaciSql() == false)
@@ -426,7 +420,7 @@ namespace Instalace
             FormVysledekInstalaceSql frm = new FormVysledekInstalaceSql();
             frm.SetDotazNaPokracovani(true, $"ExitCode: {exitCode}\n\n{vystup}");
 
-            chceSePokracovat = frm.ShowDialog();
+            DialogResult chceSePokracovat = frm.ShowDialog();
 
             // Only Yes continues. Any other answer returns to the main form with SQL Server
             // already installed.
@@ -451,7 +445,7 @@ namespace Instalace
 
                 string cestaExe = Path.Combine(Directory.GetCurrentDirectory(), $@"..\Klient_{arch}\setup.exe");
                 string pracovniCesta = Path.GetDirectoryName(cestaExe);
-                bool run = SpustAplikaci(cestaExe, pracovniCesta, arguments, true);
+                SpustAplikaci(cestaExe, pracovniCesta, arguments, true);
 
                 this.CheckInstalledApp();
                 if (InstallInfo.ApplicationExists == true)
@@ -536,7 +530,7 @@ namespace Instalace
             // creation fails.
             if (writeToConfig)
             {
-                dataOperaceTxt += $"Probíhá aktualizace konfiguračního souboru aplikace... ";
+                dataOperaceTxt += "Probíhá aktualizace konfiguračního souboru aplikace... ";
                 frmPrubeh.SetText(dataOperaceTxt);
                 frmPrubeh.Show();
                 frmPrubeh.Refresh();
@@ -562,7 +556,7 @@ namespace Instalace
             if (!SqlManager.DatabaseExists(connectionString, databaseName))
             {
                 // create new database and call DDL script
-                dataOperaceTxt += $"Probíhá instalace databáze PartnerLink... ";
+                dataOperaceTxt += "Probíhá instalace databáze PartnerLink... ";
                 frmPrubeh.SetText(dataOperaceTxt);
                 frmPrubeh.Refresh();
                 string sqlScriptPath = Path.Combine(Directory.GetCurrentDirectory(), @"..\SQL\PartnerLinkSchema.sql");
@@ -584,7 +578,7 @@ namespace Instalace
             }
             else
             {
-                dataOperaceTxt += $"Databáze PartnerLink již existuje.\n\n";
+                dataOperaceTxt += "Databáze PartnerLink již existuje.\n\n";
                 frmPrubeh.SetText(dataOperaceTxt);
                 frmPrubeh.Refresh();
             }
@@ -601,7 +595,7 @@ namespace Instalace
                 string sqlScriptPathChanges = Path.Combine(Directory.GetCurrentDirectory(), @"..\SQL\PartnerLinkSeedData.sql");
                 try
                 {
-                    dataOperaceTxt += $"Aktualizování datových struktur PartnerLink... ";
+                    dataOperaceTxt += "Aktualizování datových struktur PartnerLink... ";
                     frmPrubeh.SetText(dataOperaceTxt);
                     frmPrubeh.Refresh();
                     SqlManager.CallFileScript(connectionStringWithDatabase, sqlScriptPathChanges, true, databaseName);
@@ -796,9 +790,9 @@ namespace Instalace
                         sda.Fill(dt);
                         if (dt.Rows.Count > 0)
                         {
-                            foreach (var row in dt.Rows)
+                            foreach (DataRow row in dt.Rows)
                             {
-                                if (((DataRow)row)["DATABASE_NAME"].ToString().ToLower().Equals(databaseName.ToLower()))
+                                if (row["DATABASE_NAME"].ToString().ToLower().Equals(databaseName.ToLower()))
                                 {
                                     return true;
                                 }
